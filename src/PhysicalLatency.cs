@@ -41,15 +41,7 @@ internal static class PhysicalLatency
 
             foreach (var nic in candidates)
             {
-                if (nic.NetworkInterfaceType == NetworkInterfaceType.Loopback) continue;
-                if (nic.NetworkInterfaceType == NetworkInterfaceType.Tunnel) continue;
-                if (TunnelAdapter.IsOwn(nic.Name)) continue;
-                // Virtual adapters are matched by description text, case-insensitively; a null
-                // description counts as empty.
-                var desc = (nic.Description ?? "").ToLowerInvariant();
-                if (desc.Contains("wintun") || desc.Contains("wireguard")
-                    || desc.Contains("tap-windows") || desc.Contains("vmware")
-                    || desc.Contains("virtualbox") || desc.Contains("hyper-v")) continue;
+                if (NetworkHelper.IsVirtualAdapter(nic)) continue;
                 var props = nic.GetIPProperties();
                 var gw = props.GatewayAddresses.FirstOrDefault(g =>
                     g.Address.AddressFamily == family
