@@ -37,6 +37,7 @@ internal static class ProxyConnectivityProbe
         while (budget.ElapsedMilliseconds < TotalBudgetMs)
         {
             attempt++;
+            string exitIp;
             try
             {
                 var request = (HttpWebRequest)WebRequest.Create(url);
@@ -44,29 +45,25 @@ internal static class ProxyConnectivityProbe
                 request.ReadWriteTimeout = RequestTimeoutMs;
                 request.KeepAlive = false;
                 prepare(request);
-                string exitIp;
                 using (var response = (HttpWebResponse)request.GetResponse())
                 using (var reader = new StreamReader(response.GetResponseStream()))
                 {
                     exitIp = reader.ReadToEnd().Trim();
                 }
-                if (!string.IsNullOrEmpty(expectedExitIp) && !string.Equals(exitIp, expectedExitIp.Trim(), StringComparison.OrdinalIgnoreCase))
-                {
-                    throw new InvalidOperationException($"the exit IP is {exitIp}, expected {expectedExitIp}");
-                }
-                log?.Invoke($"✅ Connectivity check passed (attempt {attempt}, {budget.ElapsedMilliseconds} ms): exit IP {exitIp}");
-                return;
-            }
-            catch (InvalidOperationException)
-            {
-                throw;
             }
             catch (Exception ex)
             {
                 lastError = ex.Message;
                 log?.Invoke($"   ⏳ Connectivity check attempt {attempt} failed: {ex.Message}");
+                Thread.Sleep(500);
+                continue;
             }
-            Thread.Sleep(500);
+            if (!string.IsNullOrEmpty(expectedExitIp) && !string.Equals(exitIp, expectedExitIp.Trim(), StringComparison.OrdinalIgnoreCase))
+            {
+                throw new InvalidOperationException($"the exit IP is {exitIp}, expected {expectedExitIp}");
+            }
+            log?.Invoke($"✅ Connectivity check passed (attempt {attempt}, {budget.ElapsedMilliseconds} ms): exit IP {exitIp}");
+            return;
         }
         throw new InvalidOperationException($"The connectivity check through the {route} got no answer: {lastError}");
     }

@@ -6,7 +6,6 @@ using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
 using Xunit;
-using VPNClient.Properties;
 
 namespace VPNClient.Tests
 {
@@ -30,7 +29,7 @@ namespace VPNClient.Tests
         [Fact]
         public void OffersOnlyANewerVersionThatIsNotSkipped()
         {
-            string saved = Settings.Default.SkippedVersion;
+            UpdateChecker.SkipVersion("");
             try
             {
                 UpdateCheckResult newer = Check(new { version = "99.1.0", url = "http://127.0.0.1/setup.exe", sha256 = "ab", notes = "New", mandatory = false });
@@ -48,7 +47,7 @@ namespace VPNClient.Tests
             }
             finally
             {
-                Settings.Default.SkippedVersion = saved;
+                UpdateChecker.SkipVersion("");
             }
         }
 
