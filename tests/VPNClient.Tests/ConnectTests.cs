@@ -168,13 +168,17 @@ namespace VPNClient.Tests
             AssertDisconnected();
         }
 
+        /// <summary>The program's config file with one setting's value replaced.</summary>
+        internal static string WithSetting(string config, string name, string value) =>
+            Regex.Replace(config, "(\"" + name + "\"[^>]*>\\s*)<value\\s*/>|(\"" + name + "\"[^>]*>\\s*)<value>[^<]*</value>", m => m.Groups[1].Value + m.Groups[2].Value + "<value>" + value + "</value>");
+
         [Fact]
         public void TheStartPicksTheLiveProfileAndEnterDisconnects()
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             string configFile = Path.Combine(dir, "VPNClient.exe.config");
             string original = File.ReadAllText(configFile);
-            File.WriteAllText(configFile, Regex.Replace(original, "(\"ConnectivityCheckUrl\"[^>]*>\\s*<value>)[^<]*", "${1}" + _server.CheckUrl));
+            File.WriteAllText(configFile, WithSetting(WithSetting(original, "ConnectivityCheckUrl", _server.CheckUrl), "UpdateManifestUrl", ""));
             try
             {
                 var start = new ProcessStartInfo("mono", $"VPNClient.exe \"{_server.Link("Dead", LocalHttpServer.FreePort())}\" \"{_server.Link("Live")}\" --game")
