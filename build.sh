@@ -23,8 +23,9 @@ stub=stubs/sing-box/bin/Debug/net48
 mkbundle --simple -o "$stub/sing-box.exe" -L "$stub" "$stub/SingBoxStandIn.exe" \
   --machine-config /etc/mono/4.5/machine.config --config /etc/mono/config >/dev/null
 for out in src/bin/Debug/net48 tests/VPNClient.Tests/bin/Debug/net48; do
-  mkdir -p "$out/singbox"
+  mkdir -p "$out/singbox" "$out/wireguard"
   cp "$stub/sing-box.exe" "$out/singbox/sing-box.exe"
+  cp stubs/windows/wireguard.exe "$out/wireguard/wireguard.exe"
 done
 
 if [ "${1:-}" = test ]; then
