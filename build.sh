@@ -31,5 +31,7 @@ done
 if [ "${1:-}" = test ]; then
   runner="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
   cd tests/VPNClient.Tests/bin/Debug/net48
-  PATH="$OLDPWD/stubs/windows:$PATH" xvfb-run -a mono "$runner" VPNClient.Tests.dll -noshadow
+  # In a network namespace of their own with only loopback: no test traffic leaves the machine.
+  PATH="$OLDPWD/stubs/windows:$PATH" unshare -n sh -c 'ip link set lo up && exec "$@"' sh \
+    xvfb-run -a mono "$runner" VPNClient.Tests.dll -noshadow
 fi

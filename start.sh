@@ -6,8 +6,14 @@
 #   bash start.sh [--tun] [--game] PROFILE...   (and --debug, --reset, or nothing)
 set -u
 cd "$(dirname "$0")"
+# Everything runs in a network namespace of its own with only loopback, so that no traffic of
+# the client (such as its lookups of the connectivity-check hosts) leaves this machine.
+if [ -z "${VPNCLIENT_NETNS:-}" ]; then
+  [ -f src/bin/Debug/net48/singbox/sing-box.exe ] || bash build.sh >/dev/null
+  exec unshare -n env VPNCLIENT_NETNS=1 bash "$0" "$@"
+fi
+ip link set lo up
 app=src/bin/Debug/net48
-[ -f "$app/singbox/sing-box.exe" ] || bash build.sh >/dev/null
 v2ray -config stubs/v2ray.json >"${TMPDIR:-/tmp}/vpnclient-v2ray.log" 2>&1 &
 v2ray_pid=$!
 python3 stubs/ip-echo.py 18080 &

@@ -86,7 +86,7 @@ namespace VPNClient.Tests
         [Fact]
         public void ConnectsInProxyModeThroughTheServerThenDisconnects()
         {
-            var manager = new SingBoxManager();
+            var manager = Managers.New();
             int hits = _server.EchoHits;
             Assert.True(manager.Connect(VlessConfig.FromVlessUrl(_server.Link("Local")), true, false), manager.LastCoreError);
 
@@ -107,7 +107,7 @@ namespace VPNClient.Tests
         {
             string wintun = Path.Combine(CoreDirectory, "wintun.dll");
             File.WriteAllBytes(wintun, new byte[0]);
-            var manager = new SingBoxManager();
+            var manager = Managers.New();
             try
             {
                 Assert.True(manager.Connect(VlessConfig.FromVlessUrl(_server.Link("Local")), true, true), manager.LastCoreError);
@@ -129,7 +129,7 @@ namespace VPNClient.Tests
         [Fact]
         public void ARefusingServerFailsWithTheUnreachableHint()
         {
-            var manager = new SingBoxManager();
+            var manager = Managers.New();
             Assert.False(manager.Connect(VlessConfig.FromVlessUrl(_server.Link("Dead", LocalHttpServer.FreePort())), true, false));
 
             Assert.Contains("connection refused", manager.LastServerError);
@@ -142,7 +142,7 @@ namespace VPNClient.Tests
         [Fact]
         public void AnotherExitIpFails()
         {
-            var manager = new SingBoxManager();
+            var manager = Managers.New();
             VlessConfig config = VlessConfig.FromVlessUrl(_server.Link("Local"));
             config.ExpectedExitIp = "203.0.113.7";
             Assert.False(manager.Connect(config, true, false));
@@ -153,10 +153,11 @@ namespace VPNClient.Tests
         [Fact]
         public void ASecondManagerReattachesToAPreservedCoreAndResetsIt()
         {
-            var first = new SingBoxManager { PreserveConnectionOnExit = true };
+            var first = Managers.New();
+            first.PreserveConnectionOnExit = true;
             Assert.True(first.Connect(VlessConfig.FromVlessUrl(_server.Link("Kept")), true, false), first.LastCoreError);
 
-            var second = new SingBoxManager();
+            var second = Managers.New();
             Assert.True(second.TryAttachExistingCore());
             Assert.True(second.IsConnected());
             JObject running = JObject.Parse(File.ReadAllText(Path.Combine(CoreDirectory, "config.json")));

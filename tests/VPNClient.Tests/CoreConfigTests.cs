@@ -10,7 +10,7 @@ namespace VPNClient.Tests
     [Collection("machine")]
     public class CoreConfigTests
     {
-        private readonly SingBoxManager _manager = new SingBoxManager();
+        private readonly SingBoxManager _manager = Managers.New();
 
         private JObject Generate(string url, bool tun = false, bool game = false)
         {

@@ -11,7 +11,7 @@ namespace VPNClient.Tests
         [Fact]
         public void RecordsOnlyErrorLinesAndKeepsServerErrorsApart()
         {
-            var manager = new SingBoxManager();
+            var manager = Managers.New();
             manager.RecordCoreOutputForTest("WARN[0001] dial failed: timeout");
             manager.RecordCoreOutputForTest("INFO started");
             Assert.Null(manager.LastCoreError);

@@ -1,7 +1,9 @@
 using System;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace VPNClient.Tests
@@ -10,6 +12,21 @@ namespace VPNClient.Tests
     [CollectionDefinition("machine", DisableParallelization = true)]
     public class MachineCollection
     {
+    }
+
+    internal static class Managers
+    {
+        /// <summary>
+        /// A SingBoxManager whose startup cleanup has finished, so that the cleanup cannot clear the
+        /// proxy or the saved state of a later test.
+        /// </summary>
+        public static SingBoxManager New()
+        {
+            var manager = new SingBoxManager();
+            var cleanup = (Task)typeof(SingBoxManager).GetField("_startupCleanupTask", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(manager);
+            cleanup.Wait();
+            return manager;
+        }
     }
 
     /// <summary>An HTTP server on 127.0.0.1 that answers each request through the given handler.</summary>
