@@ -127,7 +127,7 @@ internal static class DriverManager
         }
     }
 
-    private static bool IsAdministrator()
+    internal static bool IsAdministrator()
     {
         try
         {

@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net.NetworkInformation;
-using System.Security.Principal;
 
 /// <summary>One check of why the TUN mode failed.</summary>
 public class TunDiagnostic
@@ -28,7 +27,7 @@ internal static class TunDiagnostics
         {
             FileCheck("the sing-box core", Path.Combine(dir, "sing-box.exe")),
             FileCheck("the Wintun driver", Path.Combine(dir, "wintun.dll")),
-            Check("administrator rights", IsAdministrator, "the program runs as administrator", "the program does not run as administrator"),
+            Check("administrator rights", DriverManager.IsAdministrator, "the program runs as administrator", "the program does not run as administrator"),
             Check("the VPN adapter", () => NetworkInterface.GetAllNetworkInterfaces().Any(n => TunnelAdapter.IsOwn(n.Name)),
                 $"the adapter '{TunnelAdapter.Name}' exists", $"the adapter '{TunnelAdapter.Name}' was not created")
         };
@@ -62,10 +61,5 @@ internal static class TunDiagnostics
         bool ok;
         try { ok = test(); } catch { ok = false; }
         return new TunDiagnostic { Name = name, Passed = ok, Detail = ok ? passed : failed };
-    }
-
-    private static bool IsAdministrator()
-    {
-        return new WindowsPrincipal(WindowsIdentity.GetCurrent()).IsInRole(WindowsBuiltInRole.Administrator);
     }
 }
