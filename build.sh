@@ -5,11 +5,13 @@
 set -euo pipefail
 cd "$(dirname "$0")"
 
-# What a new machine lacks: Mono (with mkbundle), Xvfb for the dialogs, v2ray as the VLESS server.
+# What a new machine lacks: Mono (with mkbundle), Xvfb for the dialogs, v2ray as the VLESS server,
+# ip for the tests' network namespace.
 missing=()
 command -v mono >/dev/null && command -v mkbundle >/dev/null || missing+=(mono-complete)
 command -v xvfb-run >/dev/null || missing+=(xvfb)
 command -v v2ray >/dev/null || missing+=(v2ray)
+command -v ip >/dev/null || missing+=(iproute2)
 if [ ${#missing[@]} -gt 0 ]; then
   apt-get update
   DEBIAN_FRONTEND=noninteractive apt-get install -y "${missing[@]}"
