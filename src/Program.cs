@@ -121,24 +121,22 @@ internal static class Program
         return 0;
     }
 
-    /// <summary>Tries the servers fastest first, unreachable ones last.</summary>
+    /// <summary>Tries the servers fastest first, unreachable ones last, skipping one that just failed.</summary>
     private static bool ConnectVless(SingBoxManager manager, List<SingBoxManager.VlessConfig> configs, bool tun)
     {
-        var candidates = new List<SingBoxManager.VlessConfig>();
         foreach (SingBoxManager.VlessConfig config in configs)
+        {
+            config.MeasuredPingMs = PhysicalLatency.MeasureTcp(config.Server, config.Port, 3000);
+            Console.WriteLine($"{config.GetDisplayName()}: ping " + (config.MeasuredPingMs < 0 ? "unreachable" : config.MeasuredPingMs + " ms"));
+        }
+
+        foreach (SingBoxManager.VlessConfig config in configs.OrderBy(c => c.MeasuredPingMs < 0 ? long.MaxValue : c.MeasuredPingMs))
         {
             if (ServerHealthTracker.IsSkipped(config.Server, config.Port))
             {
                 Console.WriteLine($"{config.GetDisplayName()}: skipped, it failed a moment ago");
                 continue;
             }
-            config.MeasuredPingMs = PhysicalLatency.MeasureTcp(config.Server, config.Port, 3000);
-            Console.WriteLine($"{config.GetDisplayName()}: ping " + (config.MeasuredPingMs < 0 ? "unreachable" : config.MeasuredPingMs + " ms"));
-            candidates.Add(config);
-        }
-
-        foreach (SingBoxManager.VlessConfig config in candidates.OrderBy(c => c.MeasuredPingMs < 0 ? long.MaxValue : c.MeasuredPingMs))
-        {
             if (manager.Connect(config, true, tun))
             {
                 ServerHealthTracker.ClearFailed(config.Server, config.Port);

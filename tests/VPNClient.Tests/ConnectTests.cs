@@ -173,8 +173,11 @@ namespace VPNClient.Tests
         internal static string WithSetting(string config, string name, string value) =>
             Regex.Replace(config, "(\"" + name + "\"[^>]*>\\s*)<value\\s*/>|(\"" + name + "\"[^>]*>\\s*)<value>[^<]*</value>", m => m.Groups[1].Value + m.Groups[2].Value + "<value>" + value + "</value>");
 
-        [Fact]
-        public void TheStartPicksTheLiveProfileAndEnterDisconnects()
+        /// <summary>
+        /// Runs the start as the program's own process against this server, presses Enter once it
+        /// is connected, and gives the exit code and what it printed.
+        /// </summary>
+        private int RunStart(string arguments, out string text)
         {
             string dir = AppDomain.CurrentDomain.BaseDirectory;
             string configFile = Path.Combine(dir, "VPNClient.exe.config");
@@ -182,7 +185,7 @@ namespace VPNClient.Tests
             File.WriteAllText(configFile, WithSetting(WithSetting(original, "ConnectivityCheckUrl", _server.CheckUrl), "UpdateManifestUrl", ""));
             try
             {
-                var start = new ProcessStartInfo("mono", $"VPNClient.exe \"{_server.Link("Dead", LocalHttpServer.FreePort())}\" \"{_server.Link("Live")}\" --game")
+                var start = new ProcessStartInfo("mono", "VPNClient.exe " + arguments)
                 {
                     WorkingDirectory = dir,
                     UseShellExecute = false,
@@ -194,24 +197,45 @@ namespace VPNClient.Tests
                     var output = new StringBuilder();
                     process.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };
                     process.BeginOutputReadLine();
-                    for (int i = 0; i < 300 && !output.ToString().Contains("Press Enter"); i++) Thread.Sleep(100);
-                    Assert.True(CoreProcessCleaner.IsAnyRunning(), output.ToString());
-                    process.StandardInput.WriteLine();
+                    for (int i = 0; i < 300 && !process.HasExited && !output.ToString().Contains("Press Enter"); i++) Thread.Sleep(100);
+                    if (!process.HasExited)
+                    {
+                        Assert.True(CoreProcessCleaner.IsAnyRunning(), output.ToString());
+                        process.StandardInput.WriteLine();
+                    }
                     Assert.True(process.WaitForExit(30000));
                     process.WaitForExit();
-
-                    string text = output.ToString();
-                    Assert.Equal(0, process.ExitCode);
-                    Assert.Contains("Dead: ping unreachable", text);
-                    Assert.Contains("Connected to Live (SystemProxy)", text);
-                    Assert.DoesNotContain("Failed: Dead", text);
-                    Assert.Contains("Game Mode: ON", text);
+                    text = output.ToString();
+                    return process.ExitCode;
                 }
             }
             finally
             {
                 File.WriteAllText(configFile, original);
             }
+        }
+
+        [Fact]
+        public void TheStartPicksTheLiveProfileAndEnterDisconnects()
+        {
+            Assert.Equal(0, RunStart($"\"{_server.Link("Dead", LocalHttpServer.FreePort())}\" \"{_server.Link("Live")}\" --game", out string text));
+            Assert.Contains("Dead: ping unreachable", text);
+            Assert.Contains("Connected to Live (SystemProxy)", text);
+            Assert.DoesNotContain("Failed: Dead", text);
+            Assert.Contains("Game Mode: ON", text);
+            AssertDisconnected();
+        }
+
+        [Fact]
+        public void TheStartSkipsAServerThatJustFailedAndExitsWithOne()
+        {
+            int closed = LocalHttpServer.FreePort();
+            Assert.Equal(1, RunStart($"\"{_server.Link("First", closed)}\" \"{_server.Link("Second", closed)}\"", out string text));
+            Assert.Contains("Failed: First", text);
+            Assert.Contains("Hint: " + Resources.ResourceManager.GetString("errorUnreachable"), text);
+            Assert.Contains("Second: skipped, it failed a moment ago", text);
+            Assert.DoesNotContain("Failed: Second", text);
+            Assert.Contains("No connection could be made.", text);
             AssertDisconnected();
         }
     }

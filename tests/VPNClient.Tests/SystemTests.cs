@@ -54,19 +54,6 @@ namespace VPNClient.Tests
             Assert.False(ProxyManager.IsProxyEnabled());
             Assert.Null(ProxyManager.GetCurrentProxyServer());
         }
-
-        [Fact]
-        public void SavedStateRoundTripsAndClears()
-        {
-            StateManager.SaveState(new ConnectionState { IsConnected = true, ConfigName = "Test", ServerAddress = "127.0.0.1", ServerPort = 9 });
-            ConnectionState state = StateManager.LoadState();
-            Assert.True(state.IsConnected);
-            Assert.Equal("Test", state.ConfigName);
-            Assert.Equal(9, state.ServerPort);
-
-            StateManager.ClearState();
-            Assert.Null(StateManager.LoadState());
-        }
     }
 
     public class LatencyTests

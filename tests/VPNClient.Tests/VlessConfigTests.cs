@@ -39,7 +39,7 @@ namespace VPNClient.Tests
             Assert.Equal("10.1.2.3:8443", plain.GetDisplayName());
             Assert.Equal("vless://id@10.1.2.3:8443?type=tcp&encryption=none&security=none", plain.ToVlessUrl());
 
-            // A public key alone makes the profile REALITY, with the chrome fingerprint.
+            // A public key alone makes the profile REALITY; the fingerprint the link gives is kept.
             VlessConfig reality = VlessConfig.FromVlessUrl("vless://id@h:1?pbk=k&fp=firefox&bad=a=b");
             Assert.Equal("reality", reality.Security);
             Assert.Equal("firefox", reality.Fingerprint);
