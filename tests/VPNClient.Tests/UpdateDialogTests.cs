@@ -76,11 +76,13 @@ namespace VPNClient.Tests
             var done = new ManualResetEventSlim();
             UiThread.Add(() => { exitCode = Program.Main(new string[0]); done.Set(); });
 
+            // The dialog builds its content on Load, after its handle is made, and Mono may run an
+            // Invoke while it does: wait for Skip, the last button that it adds.
             UpdateDialog dialog = null;
             for (int i = 0; i < 300 && dialog == null; i++)
             {
                 Thread.Sleep(100);
-                try { dialog = Application.OpenForms.OfType<UpdateDialog>().FirstOrDefault(d => d.IsHandleCreated && Button(d, "Update now") != null); }
+                try { dialog = Application.OpenForms.OfType<UpdateDialog>().FirstOrDefault(d => d.IsHandleCreated && Button(d, "Skip this version") != null); }
                 catch (InvalidOperationException) { }
             }
             Assert.NotNull(dialog);
