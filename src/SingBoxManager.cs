@@ -32,6 +32,7 @@ namespace VPNClient
         private bool tunModeActive;
         private volatile bool _coreRestartInProgress;
         private volatile bool _disconnectRequested;
+        private volatile bool _startupCheckInProgress;
         private string currentServerAddress;
         private string currentServerIp;
         private volatile int _routingGeneration;
@@ -1250,12 +1251,6 @@ namespace VPNClient
                 
                 
                 
-                Log($"🔍 Resolving IP for server: {config.Server}...");
-                currentServerIp = ResolveDomainToIp(config.Server);
-                Log($"[TIMING] DNS resolve done: {connectWatch.ElapsedMilliseconds} ms");
-                Log($"✅ Server IP resolved: {currentServerIp}");
-
-                
                 // With killExisting false, a running session is neither disconnected nor killed,
                 // and a second core is started beside it.
                 if (IsConnected() && killExisting)
@@ -1270,6 +1265,12 @@ namespace VPNClient
                     Log("🔧 Killing all existing core processes...");
                     KillAllCoreProcesses();
                 }
+
+                // Resolved after the old session is gone: its Disconnect clears currentServerIp.
+                Log($"🔍 Resolving IP for server: {config.Server}...");
+                currentServerIp = ResolveDomainToIp(config.Server);
+                Log($"[TIMING] DNS resolve done: {connectWatch.ElapsedMilliseconds} ms");
+                Log($"✅ Server IP resolved: {currentServerIp}");
 
                 
                 if (!IsCoreInstalled())
@@ -1398,6 +1399,9 @@ namespace VPNClient
                 Log($"✅ Connecting to {config.Server}:{config.Port}...");
                 Log($"🚀 Starting core process...");
 
+                // Until the startup check below has passed, ConnectCore itself handles an exit of
+                // the core (retry, fallback or Disconnect), so the Exited handler leaves it alone.
+                _startupCheckInProgress = true;
                 if (!StartCoreProcess(configPath))
                 {
                     Log("❌ Failed to start core process");
@@ -1489,6 +1493,7 @@ namespace VPNClient
                     }
                 }
 
+                _startupCheckInProgress = false;
                 Log($"✅ {coreType} started successfully (PID: {coreProcess.Id})!");
                 Log("✅ ════════════════════════════════════");
 
@@ -2043,6 +2048,12 @@ namespace VPNClient
                     {
                         
                         Log("   (the core was stopped by Disconnect — not a drop)");
+                        return;
+                    }
+
+                    if (_startupCheckInProgress)
+                    {
+                        Log("   (the core exited during the startup check — handled by Connect)");
                         return;
                     }
 
@@ -2787,7 +2798,9 @@ namespace VPNClient
                 {
                     
                     ["level"] = "warn",
-                    ["timestamp"] = true
+                    // Without the core's timestamp each line starts with its level, which
+                    // LooksLikeErrorLine needs to leave out WARN and INFO lines.
+                    ["timestamp"] = false
                 },
                 ["inbounds"] = inbounds,
                 ["outbounds"] = outbounds,
@@ -3043,6 +3056,9 @@ namespace VPNClient
                         coreProcess = null;
                     }
                 }
+                // A core that KillAllCoreProcesses has already ended is released as well.
+                coreProcess?.Dispose();
+                coreProcess = null;
 
                 KillAllCoreProcesses();
 
@@ -4038,7 +4054,7 @@ namespace VPNClient
                 if (count <= 0) return new List<ForwardRoute>();
 
                 IntPtr row = IntPtr.Add(buffer, 4);
-                const int rowStride = 28;
+                const int rowStride = 56;
                 var routes = new List<ForwardRoute>();
                 for (int i = 0; i < count; i++)
                 {
@@ -4047,7 +4063,7 @@ namespace VPNClient
                     uint mask = unchecked((uint)System.Runtime.InteropServices.Marshal.ReadInt32(p, 4));
                     uint nextHop = unchecked((uint)System.Runtime.InteropServices.Marshal.ReadInt32(p, 12));
                     uint ifIndex = unchecked((uint)System.Runtime.InteropServices.Marshal.ReadInt32(p, 16));
-                    uint metric = unchecked((uint)System.Runtime.InteropServices.Marshal.ReadInt32(p, 20));
+                    uint metric = unchecked((uint)System.Runtime.InteropServices.Marshal.ReadInt32(p, 36));
                     routes.Add(new ForwardRoute
                     {
                         Destination = FormatIp(destination),
@@ -4626,7 +4642,8 @@ namespace VPNClient
                 Log("🔧 Cleaning up TUN routes...");
 
                 
-                RunSystemCommand("route", $"delete {serverIp}", ignoreError: false);
+                // An empty name resolves to this machine's own address, whose route must stay.
+                if (!string.IsNullOrEmpty(serverAddress)) RunSystemCommand("route", $"delete {serverIp}", ignoreError: false);
 
                 
                 

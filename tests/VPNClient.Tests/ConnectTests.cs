@@ -108,9 +108,13 @@ namespace VPNClient.Tests
             string wintun = Path.Combine(CoreDirectory, "wintun.dll");
             File.WriteAllBytes(wintun, new byte[0]);
             var manager = Managers.New();
+            int drops = 0;
+            manager.OnTunnelDropped += (s, e) => drops++;
             try
             {
                 Assert.True(manager.Connect(VlessConfig.FromVlessUrl(_server.Link("Local")), true, true), manager.LastCoreError);
+                // The TUN cores that exit during the startup check are no drop of the connection.
+                Assert.Equal(0, drops);
                 Assert.True(manager.UsedTunFallback);
                 Assert.Equal(ConnectionMode.SystemProxy, manager.ActiveMode);
                 Assert.False(manager.IsTunModeActive());
@@ -123,6 +127,19 @@ namespace VPNClient.Tests
                 File.Delete(wintun);
                 manager.Disconnect();
             }
+            AssertDisconnected();
+        }
+
+        [Fact]
+        public void AConnectOverARunningSessionGivesTheCoreTheServersAddress()
+        {
+            var manager = Managers.New();
+            VlessConfig config = VlessConfig.FromVlessUrl(_server.Link("Local").Replace("@127.0.0.1:", "@localhost:"));
+            Assert.True(manager.Connect(config, true, false), manager.LastCoreError);
+            Assert.True(manager.Connect(config, true, false), manager.LastCoreError);
+            JObject running = JObject.Parse(File.ReadAllText(Path.Combine(CoreDirectory, "config.json")));
+            Assert.Equal("127.0.0.1", (string)running["outbounds"][0]["server"]);
+            manager.Disconnect();
             AssertDisconnected();
         }
 
