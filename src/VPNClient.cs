@@ -159,7 +159,7 @@ namespace VPNClient
                         }
                     }
 
-                    if (!mtuFound && interfaceIdx != -1) lines.Insert(interfaceIdx + 1, "MTU = 1280");
+                    if (!mtuFound && interfaceIdx != -1) { lines.Insert(interfaceIdx + 1, "MTU = 1280"); if (peerIdx > interfaceIdx) peerIdx++; }
                     if (!keepAliveFound && peerIdx != -1) lines.Insert(peerIdx + 1, "PersistentKeepalive = 25");
 
                     return string.Join("\n", lines);
@@ -212,9 +212,9 @@ namespace VPNClient
                 {
                     string targetWgPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, WG_DIR, "wireguard.exe");
                     try { File.Copy(defaultWgPath, targetWgPath, true); } catch { }
-                    return true;
+                    return File.Exists(targetWgPath);
                 }
-                return true;
+                return false;
             }
             catch (Exception ex)
             {
@@ -226,19 +226,19 @@ namespace VPNClient
         private bool IsTunnelServiceRunning(string interfaceName)
         {
             try {
-                var p = Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = "/c sc query WireGuardTunnel$" + interfaceName, UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true });
+                using (var p = Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = "/c sc query WireGuardTunnel$" + interfaceName, UseShellExecute = false, RedirectStandardOutput = true, CreateNoWindow = true })) {
                 string output = p.StandardOutput.ReadToEnd(); p.WaitForExit(2000);
-                return output.Contains("RUNNING");
+                return output.Contains("RUNNING"); }
             } catch { return false; }
         }
 
         private bool DoesTunnelServiceExist(string interfaceName)
         {
             try {
-                var p = Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = "/c sc query WireGuardTunnel$" + interfaceName, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true });
+                using (var p = Process.Start(new ProcessStartInfo { FileName = "cmd.exe", Arguments = "/c sc query WireGuardTunnel$" + interfaceName, UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, CreateNoWindow = true })) {
                 string output = p.StandardOutput.ReadToEnd(); string error = p.StandardError.ReadToEnd(); p.WaitForExit(2000);
                 if (error.Contains("1060") || output.Contains("1060")) return false;
-                return output.Contains("STATE");
+                return output.Contains("STATE"); }
             } catch { return false; }
         }
 
@@ -248,12 +248,12 @@ namespace VPNClient
 
         public void Disconnect(string interfaceName = "wg0", bool force = false)
         {
-            try {
-                // Graceful path: keep the connection alive through app close / reload.
-                // OnExit and SelectSmartServer pass force=true to genuinely disconnect.
-                if (PreserveConnectionOnExit && !force)
-                    return;
+            // Graceful path: keep the connection alive through app close / reload.
+            // OnExit and SelectSmartServer pass force=true to genuinely disconnect.
+            if (PreserveConnectionOnExit && !force)
+                return;
 
+            try {
                 if (!DoesTunnelServiceExist(interfaceName))
                     return;
 
@@ -268,7 +268,7 @@ namespace VPNClient
                         CreateNoWindow = true,
                         WindowStyle = ProcessWindowStyle.Hidden
                     };
-                    Process.Start(psi)?.WaitForExit(3000);
+                    using (var p = Process.Start(psi)) p?.WaitForExit(3000);
                 }
             } catch {
             } finally {
@@ -399,7 +399,7 @@ namespace VPNClient
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
                 psi.Verb = "runas";
 
-                Process.Start(psi)?.WaitForExit(5000);
+                using (var p = Process.Start(psi)) p?.WaitForExit(5000);
 
                 // Step 1: did the Windows service actually start? (this alone is a weak signal)
                 bool serviceRunning = false;
@@ -436,8 +436,8 @@ namespace VPNClient
                 }
                 AppLog.Info("WG", "connected to " + endpoint + " (handshake after " + hs + " ms)");
 
-                OnConnectionStatusChanged?.Invoke(this, true);
                 _isConnected = true;
+                OnConnectionStatusChanged?.Invoke(this, true);
                 return true;
             }
             catch (Exception ex)

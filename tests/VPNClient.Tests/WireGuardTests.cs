@@ -35,6 +35,15 @@ namespace VPNClient.Tests
         }
 
         [Fact]
+        public void AConfigWithoutMtuOrKeepaliveGetsEachInItsSection()
+        {
+            string raw = "[Interface]\nPrivateKey = a\nAddress = 10.8.0.2/32\n\n[Peer]\nPublicKey = b\nEndpoint = 127.0.0.1:51820\n";
+            string conf = new WireGuardConfig { RawConfig = raw }.GenerateConf();
+            Assert.StartsWith("[Interface]\nMTU = 1280\nPrivateKey = a", conf);
+            Assert.Contains("\n[Peer]\nPersistentKeepalive = 25\nPublicKey = b", conf);
+        }
+
+        [Fact]
         public void AConfigWithoutInterfaceIsRefused()
         {
             var manager = new WireGuardManager();
