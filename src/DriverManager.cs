@@ -17,7 +17,7 @@ public class DriverCheckResult
 
 /// <summary>
 /// Knows the machine and the drivers that the TUN mode needs: Wintun beside the core,
-/// administrator rights, and the kind of machine (REP-016).
+/// administrator rights, and the kind of machine.
 /// </summary>
 internal static class DriverManager
 {

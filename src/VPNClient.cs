@@ -62,7 +62,7 @@ namespace VPNClient
         Unknown
     }
 
-    // KillSwitchState (REP-006) — where the kill switch is in its life.
+    // KillSwitchState — where the kill switch is in its life.
     public enum KillSwitchState
     {
         Off,       // protection off: kill switch disabled, or not connected
@@ -71,7 +71,7 @@ namespace VPNClient
         Recovered  // the channel came back, server/link checks are running
     }
 
-    // MachineKind (REP-016) — the kind of machine, so the GUI can explain why VPN
+    // MachineKind — the kind of machine, so the GUI can explain why VPN
     // features misbehave there instead of showing internal diagnostics.
     public enum MachineKind
     {
@@ -301,7 +301,7 @@ namespace VPNClient
             return "?";
         }
 
-        /// <summary>Waits for a completed WireGuard handshake (REP-005).
+        /// <summary>Waits for a completed WireGuard handshake.
         /// Returns the elapsed ms, or -1 when none arrived in time.
         ///
         /// A started Windows service alone proves nothing: a dead peer, a wrong key
@@ -416,7 +416,7 @@ namespace VPNClient
                     return false;
                 }
 
-                // Step 2 (REP-005): did the peer actually ANSWER? A service that started
+                // Step 2: did the peer actually ANSWER? A service that started
                 // says nothing about whether the endpoint is alive, the key is right or
                 // the firewall lets it through. A server WireGuard config carries
                 // PersistentKeepalive = 25, so a reachable peer shows a handshake within
