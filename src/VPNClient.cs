@@ -243,7 +243,7 @@ namespace VPNClient
         }
 
         // When true, app exit / a settings reload does NOT tear the tunnel down — the VPN
-        // should outlive the GUI. Set once from VpnSettings.PreserveConnectionOnExit.
+        // should outlive the GUI. Set once from Settings.PreserveConnectionOnExit.
         public static bool PreserveConnectionOnExit { get; set; } = true;
 
         public void Disconnect(string interfaceName = "wg0", bool force = false)
