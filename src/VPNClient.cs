@@ -451,9 +451,5 @@ namespace VPNClient
             }
         }
     }
-
-    internal class ZipArchive
-    {
-    }
     #endregion
 }
