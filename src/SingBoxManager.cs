@@ -3680,7 +3680,7 @@ namespace VPNClient
                         RunSystemCommand("route", $"delete {serverIp} mask 255.255.255.255", ignoreError: true);
                     }),
                     Task.Run(() => RemoveOwnSplitRoutes(preserveNextHop: true)),
-                    Task.Run(() => RemoveNcsibypassRoutes(null)),
+                    Task.Run(() => RemoveNcsiBypassRoutes(null)),
                     Task.Run(() => RemoveTunIpv6Routes())
                 );
 
@@ -3720,7 +3720,7 @@ namespace VPNClient
                 }
                 // Added before the split routes, so the connectivity-check addresses keep using
                 // the physical gateway.
-                AddNcsibypassRoutes(gateway);
+                AddNcsiBypassRoutes(gateway);
 
                 
                 
@@ -4165,7 +4165,7 @@ namespace VPNClient
         /// Needs the physical gateway. Without one, nothing is added and the checks follow the
         /// default routes.
         /// </summary>
-        private void AddNcsibypassRoutes(string gateway)
+        private void AddNcsiBypassRoutes(string gateway)
         {
             
             
@@ -4185,7 +4185,7 @@ namespace VPNClient
                 return;
             }
 
-            var targets = GetNcsibypassTargets();
+            var targets = GetNcsiBypassTargets();
             Log("🔧 Adding NCSI bypass routes (so Windows reports 'Internet access')...");
 
             
@@ -4197,7 +4197,7 @@ namespace VPNClient
             // one, they only name the gateway.
             string ifSuffix = physicalIndex > 0 ? $" if {physicalIndex}" : "";
 
-            foreach (string ncsihost in targets)
+            foreach (string ncsiHost in targets)
             {
                 
                 
@@ -4205,10 +4205,10 @@ namespace VPNClient
                 // The existing route is deleted first, so calling this twice does not fail with
                 // "route already exists".
                 RunSystemCommand("route",
-                    $"delete {ncsihost} mask 255.255.255.255 {gateway}",
+                    $"delete {ncsiHost} mask 255.255.255.255 {gateway}",
                     ignoreError: true);
                 RunSystemCommand("route",
-                    $"add {ncsihost} mask 255.255.255.255 {gateway} metric 1{ifSuffix}",
+                    $"add {ncsiHost} mask 255.255.255.255 {gateway} metric 1{ifSuffix}",
                     ignoreError: false);
             }
             Log($"✅ NCSI bypass routes added ({targets.Count} target(s)" +
@@ -4277,7 +4277,7 @@ namespace VPNClient
             return servers;
         }
 
-        private static List<string> GetNcsibypassTargets()
+        private static List<string> GetNcsiBypassTargets()
         {
             
             
@@ -4308,7 +4308,7 @@ namespace VPNClient
             
             // These lookups go out on the network, so each call can take up to the DNS timeouts
             // below.
-            foreach (string dynamicAddr in GetNcsibypassProbeAddresses())
+            foreach (string dynamicAddr in GetNcsiBypassProbeAddresses())
             {
                 if (!targets.Contains(dynamicAddr)) targets.Add(dynamicAddr);
             }
@@ -4322,7 +4322,7 @@ namespace VPNClient
 
         
         
-        private static List<string> GetNcsibypassProbeAddresses()
+        private static List<string> GetNcsiBypassProbeAddresses()
         {
             var results = new List<string>();
             try
@@ -4481,18 +4481,18 @@ namespace VPNClient
         /// <summary>
         /// The target list is built again here, so removing routes also waits for the DNS lookups.
         /// </summary>
-        private void RemoveNcsibypassRoutes(string gateway)
+        private void RemoveNcsiBypassRoutes(string gateway)
         {
-            var targets = GetNcsibypassTargets();
-            foreach (var ncsihost in targets)
+            var targets = GetNcsiBypassTargets();
+            foreach (var ncsiHost in targets)
             {
                 if (!string.IsNullOrEmpty(gateway))
                 {
-                    RunSystemCommand("route", $"delete {ncsihost} mask 255.255.255.255 {gateway}", ignoreError: true);
+                    RunSystemCommand("route", $"delete {ncsiHost} mask 255.255.255.255 {gateway}", ignoreError: true);
                 }
                 // Without a gateway, deleting by destination alone removes the route whatever its
                 // gateway.
-                RunSystemCommand("route", $"delete {ncsihost}", ignoreError: true);
+                RunSystemCommand("route", $"delete {ncsiHost}", ignoreError: true);
             }
         }
 
@@ -4652,7 +4652,7 @@ namespace VPNClient
                 RemoveTunIpv6Routes();
 
                 
-                RemoveNcsibypassRoutes(null);
+                RemoveNcsiBypassRoutes(null);
 
                 Log("✅ TUN routing cleaned up.");
             }
