@@ -2792,7 +2792,7 @@ namespace VPNClient
 
             // The cache file goes into the first writable place among the core directory,
             // LocalApplicationData\VPN VIET NAM and the temp folder.
-            var config_root = new JObject
+            var configRoot = new JObject
             {
                 ["log"] = new JObject
                 {
@@ -2819,7 +2819,7 @@ namespace VPNClient
             };
 
             // The return value is only the JSON text. The caller writes it to config.json.
-            string result = config_root.ToString(Formatting.Indented);
+            string result = configRoot.ToString(Formatting.Indented);
             Log($"✅ Config generated ({result.Length} chars)");
             return result;
         }
@@ -3598,7 +3598,7 @@ namespace VPNClient
                 bool interfaceReady = false;
                 // Waits up to 40 × 100 ms = 4 s for the address and index. After that, routing is
                 // tried anyway.
-                for (int att = 0; att < 40; att++)
+                for (int attempt = 0; attempt < 40; attempt++)
                 {
                     if (generation != _routingGeneration) return;
                     if (VerifyTunAdapterIp(TunAdapterIp) && GetTunInterfaceIndex() > 0)
