@@ -4011,7 +4011,7 @@ namespace VPNClient
                 {
                     // All four must match, including the next hop 10.0.0.1. A /1 route on the TUN
                     // index with another next hop counts as missing and gets reinstalled.
-                    if ((long)route.InterfaceIndex == interfaceIndex
+                    if (route.InterfaceIndex == interfaceIndex
                         && route.Destination.Equals(destination, StringComparison.OrdinalIgnoreCase)
                         && route.PrefixLength == prefixLength
                         && route.NextHop.Equals(TunGateway, StringComparison.OrdinalIgnoreCase))
@@ -4582,8 +4582,7 @@ namespace VPNClient
                 {
                     try
                     {
-                        int idx = tunIndex;
-                        SetInterfaceIndex((uint)idx, (uint)idx);
+                        SetInterfaceIndex((uint)tunIndex, (uint)tunIndex);
                     }
                     catch { }
 
