@@ -21,28 +21,27 @@ internal static class ServerHealthTracker
     public static ServerFailureKind Classify(string coreError)
     {
         if (string.IsNullOrWhiteSpace(coreError)) return ServerFailureKind.None;
-        string m = coreError;
         // Checks run in order and the first match wins: a message containing both "reality
         // verification" and "timeout" is BadCredentials.
-        if (m.IndexOf("reality verification failed", StringComparison.OrdinalIgnoreCase) >= 0
-            || m.IndexOf("reality verification", StringComparison.OrdinalIgnoreCase) >= 0)
+        if (coreError.IndexOf("reality verification failed", StringComparison.OrdinalIgnoreCase) >= 0
+            || coreError.IndexOf("reality verification", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             // The server did not accept the credentials; a retry will not succeed.
             return ServerFailureKind.BadCredentials;
         }
         // Matched as a whole token: "unexpected EOF" matches, "EOFError" does not.
-        if (ContainsToken(m, "EOF"))
+        if (ContainsToken(coreError, "EOF"))
         {
             return ServerFailureKind.Expired;
         }
-        if (m.IndexOf("i/o timeout", StringComparison.OrdinalIgnoreCase) >= 0
-            || m.IndexOf("timeout", StringComparison.OrdinalIgnoreCase) >= 0
-            || m.IndexOf("actively refused", StringComparison.OrdinalIgnoreCase) >= 0
-            || m.IndexOf("connection refused", StringComparison.OrdinalIgnoreCase) >= 0
-            || m.IndexOf("no route to host", StringComparison.OrdinalIgnoreCase) >= 0
-            || m.IndexOf("connection reset", StringComparison.OrdinalIgnoreCase) >= 0
-            || m.IndexOf("unreachable", StringComparison.OrdinalIgnoreCase) >= 0
-            || m.IndexOf("network is unreachable", StringComparison.OrdinalIgnoreCase) >= 0)
+        if (coreError.IndexOf("i/o timeout", StringComparison.OrdinalIgnoreCase) >= 0
+            || coreError.IndexOf("timeout", StringComparison.OrdinalIgnoreCase) >= 0
+            || coreError.IndexOf("actively refused", StringComparison.OrdinalIgnoreCase) >= 0
+            || coreError.IndexOf("connection refused", StringComparison.OrdinalIgnoreCase) >= 0
+            || coreError.IndexOf("no route to host", StringComparison.OrdinalIgnoreCase) >= 0
+            || coreError.IndexOf("connection reset", StringComparison.OrdinalIgnoreCase) >= 0
+            || coreError.IndexOf("unreachable", StringComparison.OrdinalIgnoreCase) >= 0
+            || coreError.IndexOf("network is unreachable", StringComparison.OrdinalIgnoreCase) >= 0)
         {
             return ServerFailureKind.Dead;
         }
