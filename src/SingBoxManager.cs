@@ -1502,8 +1502,8 @@ namespace VPNClient
                 if (tunModeActive && effectiveTunMode && !fallbackUsed)
                 {
                     Log("✅ TUN Mode: ACTIVE (VPN thực - route TẤT CẢ traffic)");
-                    Log("✅ Virtual Network: 10.0.0.2/24");
-                    Log("✅ Gateway: 10.0.0.1");
+                    Log("✅ Virtual Network: " + TunClientAddress);
+                    Log("✅ Gateway: " + TunGateway);
                     Log("✅ ALL applications will use VPN (including games)");
                     ActiveMode = ConnectionMode.Tun;
 
@@ -2177,7 +2177,7 @@ namespace VPNClient
             
             
             
-            string tunInterfaceName = "VPN Viet Nam";
+            string tunInterfaceName = TunnelAdapter.Name;
 
             
             JArray inbounds = new JArray();
@@ -3263,7 +3263,7 @@ namespace VPNClient
                 }
 
                 // The fallback name applies only when the interface reports no name.
-                string adapterName = stale.Name ?? "VPN Viet Nam";
+                string adapterName = stale.Name ?? TunnelAdapter.Name;
                 Log($"⚠️ Found leftover adapter '{adapterName}' (status: {stale.OperationalStatus}). Removing…");
 
                 
@@ -3502,15 +3502,15 @@ namespace VPNClient
                     RunSystemCommand("netsh",
                         $"interface ipv4 delete route 10.0.0.0/24 interface={tunIndex} store=active", ignoreError: true);
                     RunSystemCommand("netsh",
-                        $"interface ipv4 delete route 10.0.0.1/32 interface={tunIndex} store=active", ignoreError: true);
+                        $"interface ipv4 delete route {TunGateway}/32 interface={tunIndex} store=active", ignoreError: true);
                 }
             }
             
             // Deleting by gateway as well catches routes added while the TUN had no usable index,
             // or after its index changed.
-            RunSystemCommand("route", "delete 0.0.0.0 mask 128.0.0.0 10.0.0.1", ignoreError: true);
-            RunSystemCommand("route", "delete 128.0.0.0 mask 128.0.0.0 10.0.0.1", ignoreError: true);
-            RunSystemCommand("route", "delete 0.0.0.0 mask 0.0.0.0 10.0.0.1", ignoreError: true);
+            RunSystemCommand("route", $"delete 0.0.0.0 mask 128.0.0.0 {TunGateway}", ignoreError: true);
+            RunSystemCommand("route", $"delete 128.0.0.0 mask 128.0.0.0 {TunGateway}", ignoreError: true);
+            RunSystemCommand("route", $"delete 0.0.0.0 mask 0.0.0.0 {TunGateway}", ignoreError: true);
         }
 
         
