@@ -289,11 +289,11 @@ namespace VPNClient
             {
                 foreach (var line in (config.GenerateConf() ?? "").Split('\n'))
                 {
-                    var t = line.Trim();
-                    if (t.StartsWith("Endpoint", StringComparison.OrdinalIgnoreCase))
+                    var trimmed = line.Trim();
+                    if (trimmed.StartsWith("Endpoint", StringComparison.OrdinalIgnoreCase))
                     {
-                        var idx = t.IndexOf('=');
-                        if (idx > 0) return t.Substring(idx + 1).Trim();
+                        var idx = trimmed.IndexOf('=');
+                        if (idx > 0) return trimmed.Substring(idx + 1).Trim();
                     }
                 }
             }
@@ -349,13 +349,13 @@ namespace VPNClient
                 });
                 using (p)
                 {
-                    string o = p.StandardOutput.ReadToEnd();
+                    string output = p.StandardOutput.ReadToEnd();
                     p.WaitForExit(2000);
                     long latest = 0;
-                    foreach (var line in o.Split('\n'))
+                    foreach (var line in output.Split('\n'))
                     {
-                        var f = line.Trim().Split(new[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
-                        if (f.Length >= 2 && long.TryParse(f[f.Length - 1], out long v) && v > latest)
+                        var fields = line.Trim().Split(new[] { '\t', ' ' }, StringSplitOptions.RemoveEmptyEntries);
+                        if (fields.Length >= 2 && long.TryParse(fields[fields.Length - 1], out long v) && v > latest)
                             latest = v;
                     }
                     return latest;
@@ -424,8 +424,8 @@ namespace VPNClient
                 // server read as "Connected" with zero traffic, which is exactly the
                 // symptom users kept reporting ("kết nối được nhưng không vào được mạng").
                 string endpoint = ReadEndpoint(config);
-                long hs = WaitForHandshake(config.Name, 6000);
-                if (hs < 0)
+                long handshakeMs = WaitForHandshake(config.Name, 6000);
+                if (handshakeMs < 0)
                 {
                     LastError = "Máy chủ WireGuard " + endpoint + " không phản hồi (không bắt tay được).\n"
                               + "Máy chủ có thể đang tắt, cấu hình đã thay đổi, hoặc mạng đang chặn UDP.\n"
@@ -434,7 +434,7 @@ namespace VPNClient
                     Disconnect(config.Name, true);
                     return false;
                 }
-                AppLog.Info("WG", "connected to " + endpoint + " (handshake after " + hs + " ms)");
+                AppLog.Info("WG", "connected to " + endpoint + " (handshake after " + handshakeMs + " ms)");
 
                 _isConnected = true;
                 OnConnectionStatusChanged?.Invoke(this, true);
