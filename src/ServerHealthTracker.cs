@@ -110,11 +110,11 @@ internal static class ServerHealthTracker
     {
         string key = BuildKey(server, port);
         if (string.IsNullOrEmpty(key)) return false;
-        DateTime t;
-        if (!_failed.TryGetValue(key, out t)) return false;
+        DateTime markedAt;
+        if (!_failed.TryGetValue(key, out markedAt)) return false;
         // Expiry is checked lazily on read and the stale entry is removed. An entry exactly 10
         // minutes old is still skipped. UTC keeps local clock shifts out of the comparison.
-        if (DateTime.UtcNow - t > SkipDuration)
+        if (DateTime.UtcNow - markedAt > SkipDuration)
         {
             _failed.Remove(key);
             return false;
